@@ -81,8 +81,8 @@ public class TChild : TPatient
 			throw new Exception("Creatinine clearance must be between 10 and 150 mL/min/1.73m²");
 			
 		// weight / height
-		if (Weight < 40 || Weight > 195)
-			throw new Exception("Weight must be between 50 and 195 kg");
+		if (Weight < 1 || Weight > 195)
+			throw new Exception("Weight must be between 1 and 195 kg");
 		
 		if (Height < 39 || Height > 204)
 			throw new Exception("Height must be between 39 and 204 cm");

@@ -55,8 +55,7 @@ public abstract class TPatient
 		if (data.Settings.Method < 0 || data.Settings.Method > 1)
 			throw new Exception("Method must have a value of 0 (deterministic) or 1 (stochastic)");
 		
-		// The bound lets 3 through; CreatePatient treats 3 like 0.
-		if (data.Settings.Model < 0 || data.Settings.Model > 3)
+		if (data.Settings.Model < 0 || data.Settings.Model > 2)
 			throw new Exception("Model must have a value of 0 (auto), 1 (adult) or 2 (child)");
 			
 		if (data.Settings.Prob < 50 || data.Settings.Prob > 99)

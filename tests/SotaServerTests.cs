@@ -95,6 +95,10 @@ public class SotaServerTests
 			foreach (var col in new[] { DataColumns.EPOP, DataColumns.EIND, DataColumns.EMED, DataColumns.EUPL })
 				Assert.Equal(0, Col(data, i, col));
 		}
+		// a one-year-old of 10 kg
+		var infant = Child(new double[,] { { 0, 30, 8, 1, 0, 0 } }, 0);
+		(infant.Patient.Age, infant.Patient.Weight, infant.Patient.Height) = (1, 10, 75);
+		Assert.Null(new SotaServer().Simulate(infant).Diagnostics.Error);
 	}
 
 	[Fact]
