@@ -160,7 +160,7 @@ public class SotaServer
 			var Ep = EP.GetRow((int)i);
 			
 			// MCS results
-			data.Data[i, DataColumns.TIME] = patient.Model.Data[i, 0];
+			data.Data[i, DataColumns.TIME] = patient.Model.Data[i, DataColumns.TIME];
 			data.Data[i, DataColumns.CPOP] = Cp[0];
 			data.Data[i, DataColumns.EPOP] = Ep[0];
 			data.Data[i, DataColumns.CMED] = Statistics.Median(Cp);
