@@ -26,7 +26,7 @@ public class TAdult : TPatient
 		Ppop.V2  = 54.4;
 		Ppop.ka  = 0.694;
 		Ppop.t0  = 0.264;
-		// F is on the logit scale; Calculate maps it to 4.50 gives about 0.989.
+		// F is on the logit scale; Calculate maps 4.50 to about 0.989.
 		Ppop.F   = 4.50;
 		
 		// covariate-adjusted population PD estimates
